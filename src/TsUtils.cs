@@ -1,0 +1,106 @@
+using System.Text;
+
+namespace TsReader_SDK
+{
+    public static class TsUtils
+    {
+        public static string BytesAsReadableString(byte[] bytes)
+        {
+            StringBuilder sb = new StringBuilder();
+            bool first = true;
+            foreach (byte b in bytes)
+            {
+                if (!first)
+                    sb.Append(" ");
+
+                sb.Append(b.ToString("X2"));
+                first = false;
+            }
+            return sb.ToString().ToUpper();
+        }
+
+        public static System.DateTime UnixTimestampToDateTime(long unixTimestamp)
+        {
+            System.DateTime theDateTime = System.TimeZone.CurrentTimeZone.ToLocalTime(
+               new System.DateTime(1970, 1, 1));
+            long m = long.Parse(unixTimestamp.ToString() + "0000000");
+            System.TimeSpan toNow = new System.TimeSpan(m);
+            return theDateTime.Add(toNow);
+        }
+
+        public static void FDXA_DataCombine(byte[] dat, int offset, ref string type, ref string countryCode, ref string tid, ref long timestamp)
+        {
+            type = "FDXA";
+            countryCode = string.Format("{0:D3}", 0);
+            tid = string.Format("{0:X2}", (dat[offset + 0] & 0xFF))
+                   + string.Format("{0:X2}", (dat[1 + offset] & 0xFF))
+                   + string.Format("{0:X2}", (dat[2 + offset] & 0xFF))
+                   + string.Format("{0:X2}", (dat[3 + offset] & 0xFF))
+                   + string.Format("{0:X2}", (dat[4 + offset] & 0xFF));
+            timestamp = (dat[offset - 1 + 12] << 24) + (dat[offset - 1 + 13] << 16) + (dat[offset - 1 + 14] << 8) + (dat[offset - 1 + 15]);
+        }
+
+        public static void FDXB_DataCombine(byte[] dat, int offset, ref string type, ref string countryCode, ref string tid, ref long timestamp)
+        {
+            byte[] FDXData = new byte[8];
+            for (int i = 0; i < 8; ++i)
+                FDXData[i] = dat[i + offset];
+
+            int country = (dat[5 + offset] << 2);
+            country += (dat[4 + offset] >> 6);
+
+            uint[] dividend = new uint[2];
+            dividend[0] = 0x00;
+            dividend[1] = ((uint)dat[3 + offset] << 24);
+            dividend[1] += (uint)(dat[2 + offset] << 16);
+            dividend[1] += (uint)(dat[1 + offset] << 8);
+            dividend[1] += (uint)dat[offset];
+            dividend[0] = (uint)(dat[4 + offset] & 0x3F);
+            uint quotient = 0x00;
+            uint remainder = _Div(dividend, 10000, ref quotient);
+
+            type = "FDXB";
+            countryCode = string.Format("{0:D3}", country);
+            tid = string.Format("{0:D8}", remainder) + string.Format("{0:D4}", quotient);
+            timestamp = (dat[offset - 1 + 12] << 24) + (dat[offset - 1 + 13] << 16) + (dat[offset - 1 + 14] << 8) + (dat[offset - 1 + 15]);
+        }
+
+        public static void HDX_DataCombine(byte[] dat, int offset, ref string type, ref string countryCode, ref string tid, ref long timestamp)
+        {
+            int country = dat[2 + offset] << 8;
+            country += (dat[3 + offset] & 0xFF);
+            country = (country >> 6) & 0x3FF;
+
+            long tidl = (dat[3 + offset] & 0x3F);
+            tidl += ((long)(dat[4 + offset] & 0x00FFFFFFFFFFFF) << 24);
+            tidl += ((long)(dat[5 + offset] & 0x00FFFFFFFFFFFF) << 16);
+            tidl += ((long)(dat[6 + offset] & 0x00FFFFFFFFFFFF) << 8);
+            tidl += (dat[7 + offset] & 0x00FFFFFFFFFFFF);
+
+            type = "HDX";
+            countryCode = string.Format("{0:D3}", country);
+            tid = string.Format("{0:D12}", tidl);
+            timestamp = (dat[offset - 1 + 12] << 24) + (dat[offset - 1 + 13] << 16) + (dat[offset - 1 + 14] << 8) + (dat[offset - 1 + 15]);
+        }
+
+        private static uint _Div(uint[] a, uint z, ref uint q)
+        {
+            uint carry;
+            uint rem = a[0];
+            uint quo = a[1];
+            for (int i = 0; i < 32; ++i)
+            {
+                carry = (uint)((int)rem >> 31);
+                rem = (rem << 1) | (quo >> 31);
+                quo <<= 1;
+                if ((rem | carry) >= z)
+                {
+                    rem -= z;
+                    ++quo;
+                }
+            }
+            q = rem;
+            return quo;
+        }
+    }
+}
