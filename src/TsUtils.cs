@@ -71,7 +71,7 @@ namespace TsReader_SDK
             country += (dat[3 + offset] & 0xFF);
             country = (country >> 6) & 0x3FF;
 
-            long tidl = (dat[3 + offset] & 0x3F);
+            long tidl = ((long)(dat[3 + offset] & 0x3F) << 32);
             tidl += ((long)(dat[4 + offset] & 0x00FFFFFFFFFFFF) << 24);
             tidl += ((long)(dat[5 + offset] & 0x00FFFFFFFFFFFF) << 16);
             tidl += ((long)(dat[6 + offset] & 0x00FFFFFFFFFFFF) << 8);

@@ -7,7 +7,7 @@ namespace TsReader_SDK.Tests
         // Each record is read from the second one of a buffer, as GetRecordsAsTags does (offset 17).
         [Theory]
         [InlineData("00FFFFFFFFFFFF000000000000000064", "FDXB", "1023", "274877906943")]
-        [InlineData("010000F9C0FFFFFFFF00000000000064", "HDX", "999", "004294967295")]
+        [InlineData("0100003E82DFDC1C3500000000000064", "HDX", "250", "012345678901")]
         [InlineData("02ABCDEF0123000000000000" + "00000064", "FDXA", "000", "ABCDEF0123")]
         public void DataCombineDecodesRecord(string record, string type, string countryCode, string tid)
         {
