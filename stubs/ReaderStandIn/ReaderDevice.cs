@@ -34,7 +34,7 @@ namespace TsReader_SDK.Stubs
             byte[] buffer = new byte[256];
             while (true)
             {
-                int len = read(_master, buffer, buffer.Length);
+                int len = (int)read(_master, buffer, buffer.Length);
                 if (len <= 0)
                 {
                     // no client holds the port: wait for the next one
@@ -154,10 +154,10 @@ namespace TsReader_SDK.Stubs
         private static extern System.IntPtr ptsname(int fd);
 
         [DllImport("libc")]
-        private static extern int read(int fd, byte[] buffer, int count);
+        private static extern nint read(int fd, byte[] buffer, nint count);
 
         [DllImport("libc")]
-        private static extern int write(int fd, byte[] buffer, int count);
+        private static extern nint write(int fd, byte[] buffer, nint count);
 
         private readonly List<byte[]> _records;
         private readonly byte[] _version;
