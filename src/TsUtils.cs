@@ -21,11 +21,10 @@ namespace TsReader_SDK
 
         public static System.DateTime UnixTimestampToDateTime(long unixTimestamp)
         {
-            System.DateTime theDateTime = System.TimeZone.CurrentTimeZone.ToLocalTime(
-               new System.DateTime(1970, 1, 1));
+            System.DateTime theDateTime = new System.DateTime(1970, 1, 1, 0, 0, 0, System.DateTimeKind.Utc);
             long m = long.Parse(unixTimestamp.ToString() + "0000000");
             System.TimeSpan toNow = new System.TimeSpan(m);
-            return theDateTime.Add(toNow);
+            return theDateTime.Add(toNow).ToLocalTime();
         }
 
         public static void FDXA_DataCombine(byte[] dat, int offset, ref string type, ref string countryCode, ref string tid, ref long timestamp)

@@ -5,6 +5,7 @@ using Xunit;
 namespace TsReader_SDK.Tests
 {
     // Each test drives a fresh reader stand-in (stubs/) on its own pseudo-terminal, as a user drives a reader.
+    [Collection("Local time zone")]
     public class TsReaderTests : System.IDisposable
     {
         public TsReaderTests()

@@ -2,6 +2,7 @@ using Xunit;
 
 namespace TsReader_SDK.Tests
 {
+    [Collection("Local time zone")]
     public class TsUtilsTests
     {
         // Each record is read from the second one of a buffer, as GetRecordsAsTags does (offset 17).
@@ -42,6 +43,20 @@ namespace TsReader_SDK.Tests
         {
             Assert.Equal(System.DateTimeOffset.FromUnixTimeSeconds(0).LocalDateTime, TsUtils.UnixTimestampToDateTime(0));
             Assert.Equal(System.DateTimeOffset.FromUnixTimeSeconds(int.MaxValue).LocalDateTime, TsUtils.UnixTimestampToDateTime(int.MaxValue));
+
+            // A summer time stamp in a zone with summer time: 2026-07-01 12:00:00 UTC is 14:00 in Berlin.
+            string zone = System.Environment.GetEnvironmentVariable("TZ");
+            try
+            {
+                System.Environment.SetEnvironmentVariable("TZ", "Europe/Berlin");
+                System.TimeZoneInfo.ClearCachedData();
+                Assert.Equal(new System.DateTime(2026, 7, 1, 14, 0, 0), TsUtils.UnixTimestampToDateTime(1782907200));
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("TZ", zone);
+                System.TimeZoneInfo.ClearCachedData();
+            }
         }
     }
 }
