@@ -41,26 +41,21 @@ namespace TsReader_SDK
 
         public static void FDXB_DataCombine(byte[] dat, int offset, ref string type, ref string countryCode, ref string tid, ref long timestamp)
         {
-            byte[] FDXData = new byte[8];
-            for (int i = 0; i < 8; ++i)
-                FDXData[i] = dat[i + offset];
-
             int country = (dat[5 + offset] << 2);
             country += (dat[4 + offset] >> 6);
 
             uint[] dividend = new uint[2];
-            dividend[0] = 0x00;
             dividend[1] = ((uint)dat[3 + offset] << 24);
             dividend[1] += (uint)(dat[2 + offset] << 16);
             dividend[1] += (uint)(dat[1 + offset] << 8);
             dividend[1] += (uint)dat[offset];
             dividend[0] = (uint)(dat[4 + offset] & 0x3F);
-            uint quotient = 0x00;
-            uint remainder = _Div(dividend, 10000, ref quotient);
+            uint remainder = 0x00;
+            uint quotient = _Div(dividend, 10000, ref remainder);
 
             type = "FDXB";
             countryCode = string.Format("{0:D3}", country);
-            tid = string.Format("{0:D8}", remainder) + string.Format("{0:D4}", quotient);
+            tid = string.Format("{0:D8}", quotient) + string.Format("{0:D4}", remainder);
             timestamp = (dat[offset - 1 + 12] << 24) + (dat[offset - 1 + 13] << 16) + (dat[offset - 1 + 14] << 8) + (dat[offset - 1 + 15]);
         }
 
@@ -82,23 +77,23 @@ namespace TsReader_SDK
             timestamp = (dat[offset - 1 + 12] << 24) + (dat[offset - 1 + 13] << 16) + (dat[offset - 1 + 14] << 8) + (dat[offset - 1 + 15]);
         }
 
-        private static uint _Div(uint[] a, uint z, ref uint q)
+        private static uint _Div(uint[] dividend, uint divisor, ref uint remainder)
         {
             uint carry;
-            uint rem = a[0];
-            uint quo = a[1];
+            uint rem = dividend[0];
+            uint quo = dividend[1];
             for (int i = 0; i < 32; ++i)
             {
                 carry = (uint)((int)rem >> 31);
                 rem = (rem << 1) | (quo >> 31);
                 quo <<= 1;
-                if ((rem | carry) >= z)
+                if ((rem | carry) >= divisor)
                 {
-                    rem -= z;
+                    rem -= divisor;
                     ++quo;
                 }
             }
-            q = rem;
+            remainder = rem;
             return quo;
         }
     }
