@@ -37,7 +37,7 @@ namespace TsReader_SDK
             cmd[6] = par_value;
 
             byte[] result = _SendAndRcv(cmd);
-            return result.Length > 3 ? result[3] & 0xFF : -1;
+            return result.Length > 3 ? result[3] : -1;
         }
 
         public int GetParameter(byte par_addr, ref byte par_value)
@@ -137,7 +137,7 @@ namespace TsReader_SDK
 
             if (result.Length > 4 && result[0] == 0x0B)
             {
-                cnt = result[4] & 0xFF;
+                cnt = result[4];
 
                 if (cnt > 0)
                     System.Array.Copy(result, 5, dat, 0, (cnt * 16));
@@ -200,7 +200,7 @@ namespace TsReader_SDK
 
             if (result.Length > 3 && result[0] == 0x0B)
             {
-                status = result[3] & 0xFF;
+                status = result[3];
                 return status;
             }
             else
@@ -219,7 +219,7 @@ namespace TsReader_SDK
 
             if (result.Length > 3 && result[0] == 0x0B)
             {
-                status = result[3] & 0xFF;
+                status = result[3];
                 return status;
             }
             else
@@ -239,7 +239,7 @@ namespace TsReader_SDK
 
             if (result.Length > 3 && result[0] == 0x0B)
             {
-                status = result[3] & 0xFF;
+                status = result[3];
                 return status;
             }
             else
@@ -253,7 +253,7 @@ namespace TsReader_SDK
 
             if (result.Length > 3 && result[0] == 0x0B)
             {
-                status = result[3] & 0xFF;
+                status = result[3];
                 return status;
             }
             else

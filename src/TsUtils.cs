@@ -31,11 +31,11 @@ namespace TsReader_SDK
         {
             type = "FDXA";
             countryCode = string.Format("{0:D3}", 0);
-            tid = string.Format("{0:X2}", (dat[offset + 0] & 0xFF))
-                   + string.Format("{0:X2}", (dat[1 + offset] & 0xFF))
-                   + string.Format("{0:X2}", (dat[2 + offset] & 0xFF))
-                   + string.Format("{0:X2}", (dat[3 + offset] & 0xFF))
-                   + string.Format("{0:X2}", (dat[4 + offset] & 0xFF));
+            tid = string.Format("{0:X2}", dat[offset])
+                   + string.Format("{0:X2}", dat[1 + offset])
+                   + string.Format("{0:X2}", dat[2 + offset])
+                   + string.Format("{0:X2}", dat[3 + offset])
+                   + string.Format("{0:X2}", dat[4 + offset]);
             timestamp = (dat[offset - 1 + 12] << 24) + (dat[offset - 1 + 13] << 16) + (dat[offset - 1 + 14] << 8) + (dat[offset - 1 + 15]);
         }
 
@@ -62,14 +62,14 @@ namespace TsReader_SDK
         public static void HDX_DataCombine(byte[] dat, int offset, ref string type, ref string countryCode, ref string tid, ref long timestamp)
         {
             int country = dat[2 + offset] << 8;
-            country += (dat[3 + offset] & 0xFF);
+            country += dat[3 + offset];
             country = (country >> 6) & 0x3FF;
 
             long tidl = ((long)(dat[3 + offset] & 0x3F) << 32);
-            tidl += ((long)(dat[4 + offset] & 0x00FFFFFFFFFFFF) << 24);
-            tidl += ((long)(dat[5 + offset] & 0x00FFFFFFFFFFFF) << 16);
-            tidl += ((long)(dat[6 + offset] & 0x00FFFFFFFFFFFF) << 8);
-            tidl += (dat[7 + offset] & 0x00FFFFFFFFFFFF);
+            tidl += ((long)dat[4 + offset] << 24);
+            tidl += ((long)dat[5 + offset] << 16);
+            tidl += ((long)dat[6 + offset] << 8);
+            tidl += dat[7 + offset];
 
             type = "HDX";
             countryCode = string.Format("{0:D3}", country);
