@@ -22,8 +22,7 @@ namespace TsReader_SDK
         public static System.DateTime UnixTimestampToDateTime(long unixTimestamp)
         {
             System.DateTime theDateTime = new System.DateTime(1970, 1, 1, 0, 0, 0, System.DateTimeKind.Utc);
-            long m = long.Parse(unixTimestamp.ToString() + "0000000");
-            System.TimeSpan toNow = new System.TimeSpan(m);
+            System.TimeSpan toNow = System.TimeSpan.FromSeconds(unixTimestamp);
             return theDateTime.Add(toNow).ToLocalTime();
         }
 
