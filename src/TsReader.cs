@@ -178,14 +178,13 @@ namespace TsReader_SDK
                         TsUtils.FDXA_DataCombine(data, offset, ref type, ref countryCode, ref tid, ref t);
                     }
 
-                    TsTag t1 = new TsTag()
+                    tags[i] = new TsTag()
                     {
                         Type = type,
                         CountryCode = countryCode,
                         Tid = tid,
                         Time = TsUtils.UnixTimestampToDateTime(t),
                     };
-                    tags[i] = t1;
                 }
                 return 0;
             }
